@@ -86,7 +86,7 @@ namespace CID_Info_Provider
                                 exists = IsValidURL(jsonLink);
                                 if (exists)
                                 {
-                                    isEnglish = true;
+                                    isEnglish = lang1[l].StartsWith("en-");
                                     break;
                                 }
                             }
