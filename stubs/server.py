@@ -4,7 +4,7 @@ store.playstation.com and a0.ww.np.dl.playstation.net. It serves the files of on
 path, whatever the host: HEAD answers Content-Length, a Range answers 206 with those bytes, a
 missing file 404. As an HTTP proxy it answers CONNECT with 200 and then speaks TLS with a
 certificate for both host names, made at first start in stubs/out with a CA that is trusted for
-Mono by cert-sync --user. Usage: server.py FOLDER [PORT]; prints the port it listens on."""
+Mono by cert-sync --user. Usage: server.py FOLDER; prints the port it listens on."""
 import http.server
 import os
 import ssl
@@ -73,6 +73,6 @@ if __name__ == "__main__":
     make_certificate()
     TLS = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     TLS.load_cert_chain(os.path.join(OUT, "host.pem"), os.path.join(OUT, "host.key"))
-    server = http.server.ThreadingHTTPServer(("127.0.0.1", int(sys.argv[2]) if len(sys.argv) > 2 else 0), Handler)
+    server = http.server.ThreadingHTTPServer(("127.0.0.1", 0), Handler)
     print(server.server_address[1], flush=True)
     server.serve_forever()
