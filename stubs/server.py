@@ -3,8 +3,8 @@
 store.playstation.com and a0.ww.np.dl.playstation.net. It serves the files of one folder by URL
 path, whatever the host: HEAD answers Content-Length, a Range answers 206 with those bytes, a
 missing file 404. As an HTTP proxy it answers CONNECT with 200 and then speaks TLS with a
-certificate for both host names, made at first start in stubs/out with a CA that is trusted for
-Mono by cert-sync --user. Usage: server.py FOLDER; prints the port it listens on."""
+certificate for both host names, made at first start in stubs/out with a CA that each start
+trusts for Mono by cert-sync --user. Usage: server.py FOLDER; prints the port it listens on."""
 import http.server
 import os
 import ssl
@@ -17,19 +17,19 @@ HOSTS = ("store.playstation.com", "a0.ww.np.dl.playstation.net")
 
 
 def make_certificate():
-    if os.path.exists(os.path.join(OUT, "host.pem")):
-        return
-    os.makedirs(OUT, exist_ok=True)
     ca, key, host = (os.path.join(OUT, name) for name in ("ca.pem", "ca.key", "host.pem"))
-    openssl = ["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650"]
-    quiet = {"check": True, "stderr": subprocess.DEVNULL}
-    subprocess.run(openssl + ["-keyout", key, "-out", ca, "-subj", "/CN=Stand-in CA " + os.urandom(4).hex()], **quiet)
-    subprocess.run(openssl + ["-keyout", os.path.join(OUT, "host.key"), "-out", host + ".tmp",
-                              "-CA", ca, "-CAkey", key, "-subj", "/CN=" + HOSTS[0],
-                              "-addext", "subjectAltName=" + ",".join("DNS:" + h for h in HOSTS)],
-                   **quiet)
+    if not os.path.exists(host):
+        os.makedirs(OUT, exist_ok=True)
+        openssl = ["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "3650"]
+        quiet = {"check": True, "stderr": subprocess.DEVNULL}
+        subprocess.run(openssl + ["-keyout", key, "-out", ca, "-subj", "/CN=Stand-in CA " + os.urandom(4).hex()], **quiet)
+        subprocess.run(openssl + ["-keyout", os.path.join(OUT, "host.key"), "-out", host + ".tmp",
+                                  "-CA", ca, "-CAkey", key, "-subj", "/CN=" + HOSTS[0],
+                                  "-addext", "subjectAltName=" + ",".join("DNS:" + h for h in HOSTS)],
+                       **quiet)
+        os.rename(host + ".tmp", host)
+    # Each start trusts this checkout's CA, in place of any other that cert-sync trusted before.
     subprocess.run(["cert-sync", "--quiet", "--user", ca], check=True)
-    os.rename(host + ".tmp", host)
 
 
 class Handler(http.server.BaseHTTPRequestHandler):
