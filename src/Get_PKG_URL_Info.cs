@@ -238,9 +238,10 @@ namespace CID_Info_Provider
 
                 using (WebResponse webResponse = request.GetResponse())
                 {
-                    // ContentLength is -1 when the server sends no length, and the cast to ulong
-                    // would turn that into a huge value.
-                    size = (ulong)webResponse.ContentLength;
+                    // ContentLength is -1 when the server sends no length; the size then stays 0,
+                    // unknown, rather than the huge value the cast to ulong would make of it.
+                    if (webResponse.ContentLength >= 0)
+                        size = (ulong)webResponse.ContentLength;
                 }
             }
 
