@@ -30,11 +30,13 @@ namespace CID_Info_Provider
         /// </summary>
         public JObject GetStoreInfo(string link)
         {
-            WebClient wc = new WebClient();
-            wc.Headers.Add("User-Agent", U_A);
-            using (Stream softwareIndex = wc.OpenRead(link))
-            using (StreamReader reader = new StreamReader(softwareIndex))
-                return JObject.Parse(reader.ReadToEnd());
+            using (WebClient wc = new WebClient())
+            {
+                wc.Headers.Add("User-Agent", U_A);
+                using (Stream softwareIndex = wc.OpenRead(link))
+                using (StreamReader reader = new StreamReader(softwareIndex))
+                    return JObject.Parse(reader.ReadToEnd());
+            }
         }
 
         /// <summary>

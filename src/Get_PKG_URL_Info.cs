@@ -292,26 +292,28 @@ namespace CID_Info_Provider
         {
             string titleID = cid.Substring(7, 9);
 
-            WebClient wc = new WebClient();
-            wc.Headers.Add("User-Agent", U_A);
-            try
+            using (WebClient wc = new WebClient())
             {
-                using (Stream softwareIndex = wc.OpenRead(string.Format("https://a0.ww.np.dl.playstation.net/tpl/np/{0}/{0}-ver.xml", titleID)))
-                using (StreamReader reader = new StreamReader(softwareIndex))
+                wc.Headers.Add("User-Agent", U_A);
+                try
                 {
-                    string data = reader.ReadToEnd();
-                    int start = data.IndexOf("<TITLE>");
-                    int end = data.IndexOf("</TITLE>", start);
-                    // The 7 skips the length of "<TITLE>"; if there is no tag, IndexOf returns -1
-                    // and Substring throws, which falls back below.
-                    return data.Substring(start + 7, end - start - 7);
+                    using (Stream softwareIndex = wc.OpenRead(string.Format("https://a0.ww.np.dl.playstation.net/tpl/np/{0}/{0}-ver.xml", titleID)))
+                    using (StreamReader reader = new StreamReader(softwareIndex))
+                    {
+                        string data = reader.ReadToEnd();
+                        int start = data.IndexOf("<TITLE>");
+                        int end = data.IndexOf("</TITLE>", start);
+                        // The 7 skips the length of "<TITLE>"; if there is no tag, IndexOf returns
+                        // -1 and Substring throws, which falls back below.
+                        return data.Substring(start + 7, end - start - 7);
+                    }
                 }
-            }
-            catch (ArgumentOutOfRangeException)
-            {
-            }
-            catch (WebException)
-            {
+                catch (ArgumentOutOfRangeException)
+                {
+                }
+                catch (WebException)
+                {
+                }
             }
             // The fallback uses the ID text from index 20 onward, the part after "_NN-"; IDs
             // shorter than 20 characters throw here.
