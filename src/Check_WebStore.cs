@@ -18,7 +18,7 @@ namespace CID_Info_Provider
 
         #region Constants
 
-        private const string U_A = "I'll grab this... -D";
+        private const string USER_AGENT = "I'll grab this... -D";
 
         #endregion Constants
 
@@ -32,7 +32,7 @@ namespace CID_Info_Provider
         {
             using (WebClient wc = new WebClient())
             {
-                wc.Headers.Add("User-Agent", U_A);
+                wc.Headers.Add("User-Agent", USER_AGENT);
                 using (Stream softwareIndex = wc.OpenRead(link))
                 using (StreamReader reader = new StreamReader(softwareIndex))
                     return JObject.Parse(reader.ReadToEnd());
@@ -242,7 +242,7 @@ namespace CID_Info_Provider
         {
             HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(chkUrl);
             webRequest.Method = "HEAD";
-            webRequest.UserAgent = U_A;
+            webRequest.UserAgent = USER_AGENT;
 
             try
             {

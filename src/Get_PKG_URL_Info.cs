@@ -20,7 +20,7 @@ namespace CID_Info_Provider
         /// </summary>
         private const string CID_REGEX = @"[A-Z]{2}\d{4}\-[A-Z]{4}\d{5}_\d{2}\-[A-Z\d]{16}";
         private const ushort HEADER_SIZE = 0x400;
-        private const string U_A = "I'll grab this... -D";
+        private const string USER_AGENT = "I'll grab this... -D";
 
         #endregion Constants
 
@@ -44,7 +44,7 @@ namespace CID_Info_Provider
             if (string.IsNullOrEmpty(cid))
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(link);
-                request.UserAgent = U_A;
+                request.UserAgent = USER_AGENT;
                 // Fetches only the first 103 bytes; the ID field read from offset 48 or 64 needs
                 // 0x24 bytes and fits inside that.
                 request.AddRange(0, 102);
@@ -81,7 +81,7 @@ namespace CID_Info_Provider
             if (size == 0)
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(link);
-                request.UserAgent = U_A;
+                request.UserAgent = USER_AGENT;
                 // AddRange is inclusive, so this asks for 0x401 bytes while only HEADER_SIZE of
                 // them are read.
                 request.AddRange(0, HEADER_SIZE);
@@ -213,7 +213,7 @@ namespace CID_Info_Provider
                 if (itemOffset != 0) // Read the license byte from the items table.
                 {
                     HttpWebRequest request2 = (HttpWebRequest)WebRequest.Create(link);
-                    request2.UserAgent = U_A;
+                    request2.UserAgent = USER_AGENT;
                     // Gets only bytes 0xB to 0xC after the item table start, and only the first of
                     // them is read as the license type.
                     request2.AddRange(itemOffset + 0xB, itemOffset + 0xC);
@@ -232,7 +232,7 @@ namespace CID_Info_Provider
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(link);
                 request.Method = "HEAD";
-                request.UserAgent = U_A;
+                request.UserAgent = USER_AGENT;
 
                 using (WebResponse webResponse = request.GetResponse())
                 {
@@ -292,7 +292,7 @@ namespace CID_Info_Provider
 
             using (WebClient wc = new WebClient())
             {
-                wc.Headers.Add("User-Agent", U_A);
+                wc.Headers.Add("User-Agent", USER_AGENT);
                 try
                 {
                     using (Stream softwareIndex = wc.OpenRead(string.Format("https://a0.ww.np.dl.playstation.net/tpl/np/{0}/{0}-ver.xml", titleID)))
